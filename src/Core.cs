@@ -42,6 +42,40 @@ namespace SyleLia {
     }
   }
 
+  // ============================ 時間帯 ============================
+  // 「11:00-18:00, 22:00-2:00」のような時間帯。終わりが始まり以前なら日付をまたぐ。24:00 は 1440
+  public class Ranges {
+    public List<int[]> List = new List<int[]>();
+    public bool Any => List.Count > 0;
+
+    public static Ranges Parse(string text) {
+      var r = new Ranges();
+      var s = Regex.Replace((text ?? "").Replace("～", "-").Replace("〜", "-"), @"\s*-\s*", "-");
+      foreach (var p in s.Split(new[] { ',', '、', ' ', '　', '\t' }, StringSplitOptions.RemoveEmptyEntries)) {
+        var m = Regex.Match(p, @"^(\d{1,2})(?::(\d{2}))?-(\d{1,2})(?::(\d{2}))?$");
+        if (!m.Success) continue;
+        int a = Minute(m.Groups[1].Value, m.Groups[2].Value), b = Minute(m.Groups[3].Value, m.Groups[4].Value);
+        if (a >= 0 && b >= 0) r.List.Add(new[] { a, b });
+      }
+      return r;
+    }
+
+    // 時と分を一日の中の分に。ありえない時刻は -1
+    static int Minute(string h, string mm) {
+      int H = int.Parse(h), M = mm.Length > 0 ? int.Parse(mm) : 0;
+      return M < 60 && H * 60 + M <= 1440 ? H * 60 + M : -1;
+    }
+
+    public bool Contains(int minute) =>
+      List.Any(r => r[0] < r[1] ? minute >= r[0] && minute < r[1] : minute >= r[0] || minute < r[1]);
+
+    public override string ToString() =>
+      string.Join(",", List.Select(r => $"{r[0] / 60}:{r[0] % 60:00}-{r[1] / 60}:{r[1] % 60:00}"));
+  }
+
+  // 写真の置き方。Blur=余りをぼかした写真で埋める Contain=余りは黒 Cover=はみ出しを切って埋める
+  public enum Fit { Blur, Contain, Cover }
+
   // ============================ 枠 ============================
   // フォルダを曜日・時間に結びつける。Hours は Ranges と同じ書式 (11:00-18:00、空は一日中)
   public class Slot {

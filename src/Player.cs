@@ -415,7 +415,9 @@ namespace SyleLia {
       {
         float t = prev == null ? 1f : Math.Min(1f, fadeClock.ElapsedMilliseconds / (float)FadeMs);
         // 回している時は座標が変わるので、GDI の速い重ね方は使わない
-        if (prev != null && t < 1f && s.Rotate == 0 && cur != null && FastFade(g, t)) {
+        // GDI の無い Windows の外でも使わない (FreeFade が DeleteObject で落ちるため)
+        if (prev != null && t < 1f && s.Rotate == 0 && cur != null
+          && Environment.OSVersion.Platform == PlatformID.Win32NT && FastFade(g, t)) {
           if (BandH > 0) PaintBand(g);
           if (notice != null) PaintNotice(g);
           return;
