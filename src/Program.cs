@@ -88,8 +88,9 @@ namespace SyleLia {
       player.EverySecond();
       if (!player.Visible) return;
       var sl = s.Now(DateTime.Now);
-      if (sl?.Save() == now) return;
-      now = sl?.Save();
+      var t = sl?.Save();
+      if (t == now) return;
+      now = t;
       player.SetSlot(sl);
     }
   }
