@@ -93,8 +93,7 @@ namespace SyleLia {
       if (s.Rotate == 90) { toScreen.Translate(b.Width, 0); toScreen.Rotate(90); }
       else if (s.Rotate == 270) { toScreen.Translate(0, b.Height); toScreen.Rotate(270); }
       MakeStrip();
-      if (!Visible) Show();
-      Cursor.Hide();
+      if (!Visible) { Show(); Cursor.Hide(); }
       Reload();
       idx = 0;
       Advance();
@@ -145,11 +144,11 @@ namespace SyleLia {
         files = slot == null || !Directory.Exists(slot.Folder)
           ? new List<string>()
           : Media.Order(Directory.GetFiles(slot.Folder), s.Shuffle, seed++, last);
-      } catch (Exception) { files = new List<string>(); }
+      } catch (Exception e) { files = new List<string>(); Warn("フォルダを読めません: " + e.Message); }
     }
 
     void Advance() {
-      if (closed || loading || s == null) return;
+      if (closed || loading || s == null || !Visible) return;
       // Once every file has been shown, the folder is read again so new or removed files take
       // effect, and the order is remade.
       if (idx >= files.Count) { Reload(); idx = 0; }
@@ -192,8 +191,9 @@ namespace SyleLia {
         next.Start();
         return;
       }
-      // The slot may have closed while the file was loading. The frame is discarded, not shown.
-      if (closed) { frame.Dispose(); return; }
+      // The slot may have closed, or the player stopped, while the file was loading. The frame is
+      // discarded, not shown.
+      if (closed || !Visible) { frame.Dispose(); return; }
       Swap(frame);
       // The display time is in seconds and may differ per file.
       next.Interval = Media.SecondsFor(f, s.Seconds) * 1000;
@@ -451,7 +451,9 @@ namespace SyleLia {
         g.SetClip(new RectangleF(0, band.Y, logical.Width - clockW, h));
         int cycle = strip.Width + h * 2;
         // 右から左へ流し、流し切ったらまた右から出す
-        int x = (int)(logical.Width - tickClock.Elapsed.TotalSeconds * s.TickerSpeed % (cycle + logical.Width));
+        // 右端から入り切った後は cycle ごとに同じ並びに戻るので、そこで巻き戻す
+        double o = tickClock.Elapsed.TotalSeconds * s.TickerSpeed;
+        int x = (int)(o < logical.Width ? logical.Width - o : -((o - logical.Width) % cycle));
         // Copies repeat every cycle pixels so a long gap never shows when the strip is narrower
         // than the screen.
         for (int p = x; p < logical.Width; p += cycle)

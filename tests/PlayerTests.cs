@@ -68,6 +68,15 @@ namespace SyleLia {
     }
 
     [Fact]
+    public void StopWhileLoadingReadsNoMoreFiles() {
+      File.WriteAllText(Path.Combine(dir, "c.jpg"), "こわれた");
+      File.WriteAllText(Path.Combine(dir, "d.jpg"), "こわれた");
+      Play();
+      p.Stop();
+      Assert.False(Pump(() => log.Count > 1, 2));
+    }
+
+    [Fact]
     public void ClosedSlotReadsNoFilesUntilOpened() {
       File.WriteAllText(Path.Combine(dir, "c.jpg"), "こわれた");
       var now = DateTime.Now.AddHours(2);
