@@ -86,12 +86,12 @@ namespace SyleLia {
       var hours = Ranges.Parse(Hours);
       var set = SyleLia.Days.Parse(this.Days);
       // An empty Hours means the whole day on every set weekday.
-      if (hours.Any == false) return set[(int)t.DayOfWeek]; // 終日オンはその曜日全部
+      if (!hours.Any) return set[(int)t.DayOfWeek]; // 終日オンはその曜日全部
       foreach (var r in hours.List) {
         if (r[0] < r[1]) { if (now >= r[0] && now < r[1] && set[(int)t.DayOfWeek]) return true; }
         else { // 跨ぎはその日の夕方からと、日付が変わった翌日の朝に分かれる
           // An overnight range such as 22:00-02:00 counts the evening part under today's weekday.
-          if ((now >= r[0] && set[(int)t.DayOfWeek])) return true;
+          if (now >= r[0] && set[(int)t.DayOfWeek]) return true;
           // The morning part counts under the previous weekday, so 01:00 on Saturday is active
           // when Friday is set.
           if (now < r[1] && set[((int)t.DayOfWeek + 6) % 7])
@@ -137,6 +137,7 @@ namespace SyleLia {
       // Sorts by natural key with ordinal comparison before any shuffle.
       var list = files.Where(IsMedia).OrderBy(f => NaturalKey(Path.GetFileName(f)), StringComparer.Ordinal).ToList();
       if (!shuffle || list.Count < 2) return list;
+      // Shuffling uses seed, so the same seed over the same files always gives the same order.
       var rnd = new Random(seed);
       for (int i = list.Count - 1; i > 0; i--) { int j = rnd.Next(i + 1); var t = list[i]; list[i] = list[j]; list[j] = t; }
       // Swaps the first two so the file shown last does not play again straight away; list.Count
@@ -153,7 +154,6 @@ namespace SyleLia {
       // Matches a trailing count such as "_15s", "(20秒)" or " 30s" at the end of the base name.
       var m = Regex.Match(Path.GetFileNameWithoutExtension(file ?? ""), @"(?:_|\(|（|\s|^)(\d{1,4})(?:s|秒)(?:\)|）)?$",
         RegexOptions.IgnoreCase);
-      // Shuffling uses seed, so the same seed over the same files always gives the same order.
       int n;
       // Zero or no match falls back to def; the value is capped at 3600 seconds.
       return m.Success && int.TryParse(m.Groups[1].Value, out n) && n > 0 ? Math.Min(3600, n) : def;
@@ -177,7 +177,7 @@ namespace SyleLia {
   // ============================ Exif 回転 ============================
   public static class Exif {
     // Exif Orientation 値を GDI+ の回転指定に
-    public static System.Drawing.RotateFlipType Fix(int o) {
+    public static RotateFlipType Fix(int o) {
       switch (o) {
         case 2: return RotateFlipType.RotateNoneFlipX;
         case 3: return RotateFlipType.Rotate180FlipNone;
