@@ -4,9 +4,9 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using System.Drawing.Text;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Timer = System.Windows.Forms.Timer;
@@ -23,9 +23,7 @@ namespace SyleLia {
     Slot slot;
     List<string> files = new List<string>();
     int idx;
-    /// <summary>
-    /// The seed grows on each Reload, so each pass gets a different shuffle.
-    /// </summary>
+    // The seed grows on each Reload, so each pass gets a different shuffle.
     int seed = Environment.TickCount;
     Bitmap cur;
     Bitmap prev;
@@ -65,7 +63,6 @@ namespace SyleLia {
     protected override CreateParams CreateParams {
       get {
         var cp = base.CreateParams;
-        // WS_EX_TOOLWINDOW keeps the window out of Alt+Tab.
         cp.ExStyle |= 0x80;   // WS_EX_TOOLWINDOW: Alt+Tab に出さない
         return cp;
       }
@@ -154,7 +151,6 @@ namespace SyleLia {
       if (idx >= files.Count) { Reload(); idx = 0; }
       if (files.Count == 0) {
         Swap(Message("フォルダに写真がありません", slot == null ? "" : slot.Folder));
-        // An empty or missing folder is checked again every 10 seconds.
         next.Interval = 10000;  // 10秒後に見直す
         next.Start();
         return;
@@ -230,7 +226,7 @@ namespace SyleLia {
           Gdi.BitBlt(dc, 0, 0, prev.Width, prev.Height, mem, 0, 0, Gdi.SRCCOPY);
           Gdi.SelectObject(mem, hCur);
           Gdi.AlphaBlend(dc, 0, 0, cur.Width, cur.Height, mem, 0, 0,
-            cur.Width, cur.Height, ((int)(t * 255)) << 16);
+            cur.Width, cur.Height, (int)(t * 255) << 16);
           Gdi.SelectObject(mem, old);
           Gdi.DeleteDC(mem);
         } finally { g.ReleaseHdc(dc); }
@@ -291,7 +287,7 @@ namespace SyleLia {
       using (var big = new Font("Yu Gothic UI", Math.Max(16, logical.Height / 22f), FontStyle.Bold))
       using (var small = new Font("Yu Gothic UI", Math.Max(10, logical.Height / 50f))) {
         g.Clear(Color.FromArgb(24, 22, 20));
-        g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
+        g.TextRenderingHint = TextRenderingHint.AntiAlias;
         var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
         g.DrawString("＝・ω・＝\n" + title, big, Brushes.White,
           new RectangleF(0, 0, logical.Width, logical.Height * 0.8f), sf);
@@ -330,7 +326,7 @@ namespace SyleLia {
         strip = new Bitmap(Math.Min(width, 30000), band, PixelFormat.Format32bppPArgb);
         using (var g = Graphics.FromImage(strip)) {
           g.Clear(Color.FromArgb(18, 18, 18));
-          g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+          g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
           g.DrawString(text, f, Brushes.White, band, (band - f.Height) / 2f);
         }
       }
@@ -386,8 +382,7 @@ namespace SyleLia {
       if (!Visible || closed) return;
       var now = DateTime.Now;
       // 分が変わったら、字幕の帯を作り直す
-      if (now.Minute != lastMinute) { lastMinute = DateTime.Now.Minute; MakeStrip(); }
-      // Without a clock the band changes only through the scrolling that Animate drives.
+      if (now.Minute != lastMinute) { lastMinute = now.Minute; MakeStrip(); }
       if (!s.Clock) return;   // 時計がなければ、ここから描き直さない
       Invalidate(ScreenRect(Band));
     }
@@ -412,16 +407,15 @@ namespace SyleLia {
       }
       g.CompositingQuality = CompositingQuality.HighSpeed;
       g.InterpolationMode = InterpolationMode.NearestNeighbor;
-      {
-        float t = prev == null ? 1f : Math.Min(1f, fadeClock.ElapsedMilliseconds / (float)FadeMs);
-        // 回している時は座標が変わるので、GDI の速い重ね方は使わない
-        // GDI の無い Windows の外でも使わない (FreeFade が DeleteObject で落ちるため)
-        if (prev != null && t < 1f && s.Rotate == 0 && cur != null
-          && Environment.OSVersion.Platform == PlatformID.Win32NT && FastFade(g, t)) {
-          if (BandH > 0) PaintBand(g);
-          if (notice != null) PaintNotice(g);
-          return;
-        }
+      float t = prev == null ? 1f : Math.Min(1f, fadeClock.ElapsedMilliseconds / (float)FadeMs);
+      // 回している時は座標が変わるので、GDI の速い重ね方は使わない
+      // GDI の無い Windows の外でも使わない (FreeFade が DeleteObject で落ちるため)
+      if (prev != null && t < 1f && s.Rotate == 0 && cur != null
+        && Environment.OSVersion.Platform == PlatformID.Win32NT && FastFade(g, t)) {
+        if (BandH > 0) PaintBand(g);
+        if (notice != null) PaintNotice(g);
+        return;
+      }
       if (prev != null && t < 1f) g.DrawImageUnscaled(prev, 0, 0);
       if (cur != null) {
         if (t >= 1f) g.DrawImageUnscaled(cur, 0, 0);
@@ -436,7 +430,6 @@ namespace SyleLia {
       }
       if (BandH > 0) PaintBand(g);
       if (notice != null) PaintNotice(g);
-      }
     }
 
     // 下の帯(時刻と字幕)
@@ -447,7 +440,6 @@ namespace SyleLia {
       int clockW = s.Clock ? h * 4 : 0;   // 右端の時計の幅
       if (strip != null) {
         var clip = g.Clip;   // 字幕が時計の所まで流れないように切る
-        // The ticker is clipped so it stops at the left edge of the clock box.
         g.SetClip(new RectangleF(0, band.Y, logical.Width - clockW, h));
         int cycle = strip.Width + h * 2;
         // 右から左へ流し、流し切ったらまた右から出す
@@ -471,7 +463,7 @@ namespace SyleLia {
           using (var g2 = Graphics.FromImage(clockPic))
           using (var f = new Font("Yu Gothic UI", h * 0.36f, FontStyle.Bold, GraphicsUnit.Pixel)) {
             g2.Clear(Color.FromArgb(245, 158, 11));   // 時計の板の色
-            g2.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+            g2.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
             g2.DrawString(stamp, f, Brushes.Black, new RectangleF(0, 0, clockW, h),
               new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
           }
@@ -498,7 +490,7 @@ namespace SyleLia {
           // After a video ends, the next item follows almost at once.
           video.Ended += () => { next.Interval = 50; next.Start(); };
           video.Failed += () => { Warn("流せない動画を飛ばしました: " + Path.GetFileName(video.File)); next.Interval = 300; next.Start(); };
-        } catch (Exception) { Warn("動画を流す部品が使えないため、動画は飛ばします"); next.Interval = 300; next.Start(); return;  }
+        } catch (Exception) { Warn("動画を流す部品が使えないため、動画は飛ばします"); next.Interval = 300; next.Start(); return; }
       }
       // The video covers the area above the band, mapped to screen coordinates.
       var rect = ScreenRect(new RectangleF(0, 0, logical.Width, logical.Height - BandH));
